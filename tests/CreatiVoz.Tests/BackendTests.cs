@@ -94,13 +94,13 @@ namespace CreatiVoz.Tests {
         }
 
         [Theory]
-        [InlineData("", "ERROR falta --encoder")]
-        [InlineData("--encoder=none/e.onnx --decoder=none/d.onnx --joiner=none/j.onnx --tokens=none/t.txt",
+        [InlineData(false, "", "ERROR falta --encoder")]
+        [InlineData(false, "--encoder=none/e.onnx --decoder=none/d.onnx --joiner=none/j.onnx --tokens=none/t.txt",
             "ERROR não consegui criar o reconhecedor (confira os caminhos do modelo)")]
-        [InlineData("model --denoiser-dpdfnet={m}/missing.onnx", "ERROR não consegui criar o limpador de voz")]
-        [InlineData("model --threads=many", "ERROR ")]
-        public void StartupErrorIsOneLineAndExitCodeOne(string args, string expected) {
-            var argv = args.StartsWith("model") ? model.Args(args.Substring(5)) : args.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        [InlineData(true, "--denoiser-dpdfnet={m}/missing.onnx", "ERROR não consegui criar o limpador de voz")]
+        [InlineData(true, "--threads=many", "ERROR ")]
+        public void StartupErrorIsOneLineAndExitCodeOne(bool withModel, string args, string expected) {
+            var argv = withModel ? model.Args(args) : args.Split(' ', StringSplitOptions.RemoveEmptyEntries);
             using (var backend = Backend.Start("CreatiVoz", argv)) {
                 Assert.StartsWith(expected, backend.ReadLine());
                 Assert.Null(backend.ReadLine());
