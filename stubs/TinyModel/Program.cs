@@ -64,7 +64,7 @@ namespace TinyModel {
                 weights[bin * Tokens + 2] = -0.25f * side;
             }
             Model(Graph(new[] {
-                    Node("Transpose", "encoder_output", "frame", "perm", 0, 2, 1), Node("MatMul", "frame", "weights", "scores"),
+                    Node("Flatten", "encoder_output", "frame"), Node("MatMul", "frame", "weights", "scores"),
                     Node("Add", "scores", "bias", "biased"), Node("MatMul", "decoder_output", "after", "pushed"),
                     Node("Add", "biased", "pushed", "logits") },
                     new[] { Value("encoder_output", Float, 1, Bins, 1), Value("decoder_output", Float, "N", 1, Tokens) },
@@ -106,18 +106,11 @@ namespace TinyModel {
             return Enumerable.Range(0, FreqBins).Select(bin => bin * 31.25f < 1000f ? 0f : 1f).ToArray();
         }
 
-        // Node(op, inputs..., output) or, for Transpose, Node(op, input, output, "perm", ints...).
-        private static NodeProto Node(string op, params object[] args) {
+        // Node(op, inputs..., output).
+        private static NodeProto Node(string op, params string[] names) {
             var node = new NodeProto { OpType = op };
-            int perm = Array.IndexOf(args, "perm");
-            var names = (perm < 0 ? args : args.Take(perm)).Cast<string>().ToArray();
             node.Input.AddRange(names.Take(names.Length - 1));
             node.Output.Add(names[names.Length - 1]);
-            if (perm >= 0) {
-                var attribute = new AttributeProto { Name = "perm", Type = AttributeProto.Types.AttributeType.Ints };
-                attribute.Ints.AddRange(args.Skip(perm + 1).Select(x => (long)(int)x));
-                node.Attribute.Add(attribute);
-            }
             return node;
         }
 
