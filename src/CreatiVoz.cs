@@ -135,11 +135,10 @@ namespace CreatiVoz {
             IntPtr result = Native.SherpaOnnxGetOfflineStreamResult(stream);
             string text = "";
             if (result != IntPtr.Zero) {
-                // This reads the first pointer-sized field of the result struct as a
+                // This reads the text, the first pointer-sized field of the result struct, as a
                 // NUL-terminated UTF-8 string. The result must not be destroyed before Utf8 has
                 // copied it.
-                IntPtr json = Marshal.ReadIntPtr(result);
-                text = Utf8(json);
+                text = Utf8(Marshal.ReadIntPtr(result));
                 Native.SherpaOnnxDestroyOfflineRecognizerResult(result);
             }
             Native.SherpaOnnxDestroyOfflineStream(stream);
